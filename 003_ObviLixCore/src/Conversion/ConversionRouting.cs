@@ -289,3 +289,5 @@ public readonly record struct ConversionChartPoint(double ElapsedSeconds, double
 public readonly record struct ConversionSizeBucketCount(string Label, int Queued, int Completed);
 
 public readonly record struct ConversionTypeCount(string Type, int Count);
+
+public readonly record struct ConversionFormatSizeTotal(string Label, long Bytes);

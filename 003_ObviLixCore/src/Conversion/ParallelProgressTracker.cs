@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ObviLix.Core.Localization;
-using ObviLix.Core.Media;
 
 namespace ObviLix.Core.Conversion;
 
