@@ -1,0 +1,30 @@
+using System.Diagnostics;
+
+namespace ObviLix.Core.Tests;
+
+/// <summary>Makes the HEIC files the tests read, with Debian's ImageMagick, which writes HEIC here.</summary>
+internal static class TestImages
+{
+    /// <summary>Runs ImageMagick's convert with the given arguments and fails the test when it fails.</summary>
+    public static void Convert(params string[] arguments)
+    {
+        var start = new ProcessStartInfo("/usr/bin/convert") { RedirectStandardError = true };
+        foreach (var argument in arguments)
+            start.ArgumentList.Add(argument);
+        using var process = Process.Start(start)!;
+        var error = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        Assert.True(process.ExitCode == 0, error);
+    }
+
+    /// <summary>A width×height HEIC gradient at <paramref name="path"/>.</summary>
+    public static string Heic(string path, int width, int height)
+    {
+        Convert("-size", $"{width}x{height}", "gradient:red-blue", path);
+        return path;
+    }
+
+    /// <summary>A fresh empty folder under the system temp folder.</summary>
+    public static string TempFolder()
+        => Directory.CreateTempSubdirectory("obvilix-test-").FullName;
+}
