@@ -50,7 +50,7 @@ public static class SupportDiagnostics
 			{
 				LicenseState.Trial => $"Trial ({status.TrialFilesRemaining} files remaining)",
 				LicenseState.Licensed => App.HasPlusEntitlement ? "Licensed (Standard + Plus)" : "Licensed (Standard)",
-				LicenseState.TrialExpired => "Trial expired",
+				LicenseState.Expired => "Trial expired",
 				_ => throw new ArgumentOutOfRangeException(nameof(status.State), status.State, null),
 			};
 		}

@@ -24,8 +24,8 @@ public static class CompletionDialog
         ConversionResult result,
         TimeSpan elapsed,
         string outputFolder,
-        OutputFormat format = OutputFormat.Jpeg,
-        OutputMode mode = OutputMode.SameFolder,
+        OutputFormat format = OutputFormat.Jpg,
+        OutputMode mode = OutputMode.InPlaceAlongside,
         int trialSkippedCount = 0)
     {
         App.EnsurePreviewConfigured();
@@ -277,9 +277,9 @@ public static class CompletionDialog
             // written for that batch.
             var modeText = mode switch
             {
-                OutputMode.SameFolder => "Alongside",
-                OutputMode.ReplaceOriginal => "Replace",
-                OutputMode.ExportFolder => "Export",
+                OutputMode.InPlaceAlongside => "Alongside",
+                OutputMode.InPlaceReplace => "Replace",
+                OutputMode.MirrorStructure => "Export",
                 _ => throw new ArgumentOutOfRangeException(nameof(mode), mode, null)
             };
             var files = new List<ConversionFileRecord>();

@@ -8,7 +8,7 @@ using System.Windows;
 using ObviLix.Core.Conversion;
 using ObviLix.Core.History;
 using ObviLix.Core.Localization;
-using EvtarelConverter.Preview.Views;
+using PmdConverter.Preview.Views;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
@@ -75,7 +75,7 @@ public partial class ConversionCompleteDialog : Window
         // The button appears only for Export mode with an output folder that exists when the
         // dialog opens. Alongside and Replace write next to the sources, so there is no single
         // folder to open.
-        ViewOutputFolderButton.Visibility = _mode == OutputMode.Export && 
+        ViewOutputFolderButton.Visibility = _mode == OutputMode.MirrorStructure && 
             !string.IsNullOrEmpty(_outputFolder) && Directory.Exists(_outputFolder)
             ? Visibility.Visible 
             : Visibility.Collapsed;
@@ -106,9 +106,9 @@ public partial class ConversionCompleteDialog : Window
         {
             var modeStr = _mode switch
             {
-                OutputMode.Alongside => "Alongside",
-                OutputMode.Replace => "Replace",
-                OutputMode.Export => "Export",
+                OutputMode.InPlaceAlongside => "Alongside",
+                OutputMode.InPlaceReplace => "Replace",
+                OutputMode.MirrorStructure => "Export",
                 _ => throw new ArgumentOutOfRangeException(nameof(_mode), _mode, null)
             };
 
@@ -293,7 +293,7 @@ public partial class ConversionCompleteDialog : Window
                 // batch-report — blocking input for tens of seconds (issue
                 // #5). Show a busy dialog and run the actual render on
                 // a worker thread so the window stays responsive.
-                EvtarelConverter.Preview.App.EnsurePreviewConfigured();
+                App.EnsurePreviewConfigured();
                 var busy = LibraryProgressDialog.Show(this,
                     Strings.Get("complete.savingReport"),
                     Strings.Get("complete.savingReport"));
@@ -476,9 +476,9 @@ public partial class ConversionCompleteDialog : Window
 
         var modeText = _mode switch
         {
-            OutputMode.Alongside => Strings.Get("complete.modeAlongside"),
-            OutputMode.Replace => Strings.Get("complete.modeReplace"),
-            OutputMode.Export => Strings.Get("complete.modeExport"),
+            OutputMode.InPlaceAlongside => Strings.Get("complete.modeAlongside"),
+            OutputMode.InPlaceReplace => Strings.Get("complete.modeReplace"),
+            OutputMode.MirrorStructure => Strings.Get("complete.modeExport"),
             _ => throw new ArgumentOutOfRangeException(nameof(_mode), _mode, null)
         };
 
@@ -753,9 +753,9 @@ public partial class ConversionCompleteDialog : Window
 
         var modeText = _mode switch
         {
-            OutputMode.Alongside => Strings.Get("complete.modeAlongside"),
-            OutputMode.Replace => Strings.Get("complete.modeReplace"),
-            OutputMode.Export => Strings.Get("complete.modeExport"),
+            OutputMode.InPlaceAlongside => Strings.Get("complete.modeAlongside"),
+            OutputMode.InPlaceReplace => Strings.Get("complete.modeReplace"),
+            OutputMode.MirrorStructure => Strings.Get("complete.modeExport"),
             _ => throw new ArgumentOutOfRangeException(nameof(_mode), _mode, null)
         };
 

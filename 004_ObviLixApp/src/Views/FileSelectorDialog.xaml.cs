@@ -391,7 +391,7 @@ public sealed partial class FileSelectorDialog : Window
         {
             // Only the chosen folder itself is scanned. Subfolders are browsed through the tree.
             // Any scan error leaves the list empty.
-            var result = _scanner.ScanDirectory(path, includeSubfolders: false).ToList();
+            var result = _scanner.ScanDirectory(path, recursive: false).ToList();
 
             foreach (var f in result)
             {

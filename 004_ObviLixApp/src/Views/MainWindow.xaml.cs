@@ -1213,11 +1213,13 @@ namespace ObviLix.App.Views
 
         private void LayoutSplit_Click(object sender, RoutedEventArgs e) => ApplyLayout(LayoutKind.Split);
 
-        private void ApplyTitleBarToMatchTheme()
+        private void ApplyTitleBarToMatchTheme() => ApplyTitleBarTheme(this);
+
+        internal static void ApplyTitleBarTheme(Window window)
         {
             try
             {
-                var hwndSource = new WindowInteropHelper(this);
+                var hwndSource = new WindowInteropHelper(window);
                 var hwnd = hwndSource.Handle;
                 // The handle is zero before SourceInitialized, and the title bar is left untouched
                 // until the window has one.
@@ -1660,13 +1662,13 @@ namespace ObviLix.App.Views
 
             // Replace takes precedence over Mirror, and Alongside is the fallback. This matches
             // the radio group, where only one of the three can be checked.
-            var mode = ModeReplace.IsChecked == true ? OutputMode.Replace :
-                       ModeMirror.IsChecked == true ? OutputMode.Mirror :
-                       OutputMode.Alongside;
+            var mode = ModeReplace.IsChecked == true ? OutputMode.InPlaceReplace :
+                       ModeMirror.IsChecked == true ? OutputMode.MirrorStructure :
+                       OutputMode.InPlaceAlongside;
 
             // The output folder is read only in Mirror mode. The other modes write relative to the
             // source files and pass null.
-            var outputDir = mode == OutputMode.Mirror ? OutputFolderText.Text : null;
+            var outputDir = mode == OutputMode.MirrorStructure ? OutputFolderText.Text : null;
             var keepStructure = KeepFolderStructure.IsChecked == true;
             
             // Determine conflict resolution strategy
@@ -1676,7 +1678,7 @@ namespace ObviLix.App.Views
 
             // An empty string counts as missing here, but whitespace does not, so a folder box
             // holding only spaces gets through this check.
-            if (mode == OutputMode.Mirror && string.IsNullOrEmpty(outputDir))
+            if (mode == OutputMode.MirrorStructure && string.IsNullOrEmpty(outputDir))
             {
                 MessageBox.Show(Strings.Get("main.selectOutputFolder"));
                 return;
@@ -1710,6 +1712,7 @@ namespace ObviLix.App.Views
             // takes part for them.
             _conversionService.LibraryIndexPreferredRoot =
                 App.ResolveLibraryIndexRoot(outputDir, rootPath);
+            _conversionService.NamingPattern = Settings.Default.NamingPattern;
 
             long bytesFromCompletedPasses = 0;
             // Every input file's size is summed once, and negative sizes are clamped to zero. This
@@ -2465,6 +2468,17 @@ namespace ObviLix.App.Views
             LibraryRecentsList.ItemsPanel = new ItemsPanelTemplate(panel);
         }
 
+        /// <summary>The nearest element of type T at or above <paramref name="d"/> in the visual tree.</summary>
+        private static T? FindAncestor<T>(DependencyObject d) where T : DependencyObject
+        {
+            for (var current = d; current != null; current = VisualTreeHelper.GetParent(current))
+            {
+                if (current is T match)
+                    return match;
+            }
+            return null;
+        }
+
         /// <summary>Row model for the recent-folders card.</summary>
         private sealed class RecentLibraryRow
         {
@@ -2582,13 +2596,13 @@ namespace ObviLix.App.Views
 
             switch (answers.OutputMode)
             {
-                case OutputMode.Alongside:
+                case OutputMode.InPlaceAlongside:
                     ModeAlongside.IsChecked = true;
                     break;
-                case OutputMode.Replace:
+                case OutputMode.InPlaceReplace:
                     ModeReplace.IsChecked = true;
                     break;
-                case OutputMode.Mirror:
+                case OutputMode.MirrorStructure:
                     ModeMirror.IsChecked = true;
                     break;
                 default:

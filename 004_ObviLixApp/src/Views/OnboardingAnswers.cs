@@ -12,9 +12,9 @@ internal sealed class OnboardingAnswers
     public List<string> Folders { get; } = [];
     public bool IncludeSubfolders { get; set; } = true;
     /// <summary>
-    /// Starts with Auto, so an untouched wizard still carries one format.
+    /// Starts with Jpg, the app's default format, so an untouched wizard still carries one format.
     /// </summary>
-    public List<OutputFormat> Formats { get; } = [OutputFormat.Auto];
+    public List<OutputFormat> Formats { get; } = [OutputFormat.Jpg];
     public OutputMode OutputMode { get; set; }
     public string? OutputDirectory { get; set; }
     public bool StartConversion { get; set; }

@@ -313,19 +313,19 @@ public partial class OnboardingWizardWindow : Window
     /// </summary>
     private void Finish()
     {
-        var mode = OutputMode.Alongside;
+        var mode = OutputMode.InPlaceAlongside;
         if (ModeReplace.IsChecked == true)
         {
-            mode = OutputMode.Replace;
+            mode = OutputMode.InPlaceReplace;
         }
         else if (ModeMirror.IsChecked == true)
         {
-            mode = OutputMode.Mirror;
+            mode = OutputMode.MirrorStructure;
         }
 
         // Only Mirror needs a target folder; the warning keeps the wizard open on the Destination
         // step.
-        if (mode == OutputMode.Mirror && string.IsNullOrWhiteSpace(OutputPathTextBox.Text))
+        if (mode == OutputMode.MirrorStructure && string.IsNullOrWhiteSpace(OutputPathTextBox.Text))
         {
             MessageBox.Show(
                 this,
