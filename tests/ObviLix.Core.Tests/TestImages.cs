@@ -24,6 +24,14 @@ internal static class TestImages
         return path;
     }
 
+    /// <summary>Encodes a JPEG as HEIC with libheif's heif-enc, which, unlike convert, keeps the JPEG's EXIF.</summary>
+    public static void HeifEnc(string jpg, string heic)
+    {
+        using var process = Process.Start("/usr/bin/heif-enc", ["-o", heic, jpg])!;
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
+    }
+
     /// <summary>A fresh empty folder under the system temp folder.</summary>
     public static string TempFolder()
         => Directory.CreateTempSubdirectory("obvilix-test-").FullName;

@@ -1,0 +1,21 @@
+// Does Explorer's part for a thumbnail (Windows only): ThumbnailExample <input.heic> <output.png> [size]
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
+using ObviLix.ShellExtension;
+
+var provider = new HeicThumbnailProvider();
+provider.Initialize(SHCreateStreamOnFileW(args[0], 0 /* STGM_READ */), 0);
+provider.GetThumbnail(args.Length > 2 ? uint.Parse(args[2]) : 256, out var hbitmap, out _);
+if (hbitmap == 0)
+{
+    Console.Error.WriteLine("No thumbnail.");
+    return 1;
+}
+using var image = Image.FromHbitmap(hbitmap);
+image.Save(args[1], ImageFormat.Png);
+Console.WriteLine($"{image.Width}x{image.Height} -> {args[1]}");
+return 0;
+
+[DllImport("shlwapi.dll", CharSet = CharSet.Unicode, PreserveSig = false)]
+static extern IStream SHCreateStreamOnFileW(string pszFile, uint grfMode);

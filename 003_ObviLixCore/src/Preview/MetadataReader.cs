@@ -1,0 +1,8 @@
+namespace ObviLix.Core.Preview;
+
+public static class MetadataReader
+{
+    /// <summary>True for the HEIC extensions the scanner lists, in any letter case.</summary>
+    public static bool IsSupportedFile(string path)
+        => Path.GetExtension(path).ToLowerInvariant() is ".heic" or ".heif";
+}
