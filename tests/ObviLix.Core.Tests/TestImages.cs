@@ -35,4 +35,26 @@ internal static class TestImages
     /// <summary>A fresh empty folder under the system temp folder.</summary>
     public static string TempFolder()
         => Directory.CreateTempSubdirectory("obvilix-test-").FullName;
+
+    /// <summary>
+    /// A 16×16 HEIC at <paramref name="path"/> whose EXIF names the camera maker
+    /// <paramref name="make"/>: a JPEG with that EXIF, encoded by libheif's heif-enc.
+    /// </summary>
+    public static string HeicWithExif(string path, string make)
+    {
+        var jpeg = path + ".jpg";
+        using (var image = new ImageMagick.MagickImage(ImageMagick.MagickColors.Red, 16, 16))
+        {
+            var exif = new ImageMagick.ExifProfile();
+            exif.SetValue(ImageMagick.ExifTag.Make, make);
+            image.SetProfile(exif);
+            image.Write(jpeg);
+        }
+
+        using var process = Process.Start("heif-enc", ["-o", path, jpeg]);
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
+        File.Delete(jpeg);
+        return path;
+    }
 }
