@@ -78,8 +78,8 @@ public partial class App : Application
 	/// <summary>Gives any window the dark or light title bar the main window uses.</summary>
 	public static void HookTitleBarTheme(Window window)
 	{
-		window.SourceInitialized += (_, _) => MainWindow.ApplyTitleBarTheme(window);
-		MainWindow.ApplyTitleBarTheme(window);
+		window.SourceInitialized += (_, _) => Views.MainWindow.ApplyTitleBarTheme(window);
+		Views.MainWindow.ApplyTitleBarTheme(window);
 	}
 
 	public static void OnLicenseStateChanged()

@@ -10,6 +10,8 @@ using ScottPlot;
 using ScottPlot.WPF;
 using Color = ScottPlot.Color;
 using Orientation = ScottPlot.Orientation;
+using HorizontalAlignment = System.Windows.HorizontalAlignment;
+using VerticalAlignment = System.Windows.VerticalAlignment;
 
 namespace ObviLix.App.Views;
 
