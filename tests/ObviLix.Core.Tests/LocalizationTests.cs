@@ -67,4 +67,22 @@ public class LocalizationTests
     [InlineData("""{"a":""", false)]
     public void RejectsABrokenCatalogWhole(string json, bool parses)
         => Assert.Equal(parses, Strings.Parse(json) is not null);
+    [Fact]
+    public void EveryLanguageOfTheMenuHasACatalogWithTheEnglishKeysAndPlaceholders()
+    {
+        var english = Strings.Catalogs["en"];
+        Assert.Equal(CatalogSelector.KnownCatalogs.Order(), Strings.Catalogs.Keys.Order());
+        foreach (var (id, catalog) in Strings.Catalogs)
+        {
+            Assert.Equal(english.Keys.Order(), catalog.Keys.Order());
+            foreach (var (key, value) in catalog)
+            {
+                IEnumerable<string> texts = value.Text is null ? value.Plurals!.Values : [value.Text];
+                foreach (var text in texts)
+                    Assert.True(Strings.Placeholders(EnglishText(english[key])).SequenceEqual(Strings.Placeholders(text)), $"{id}: {key}");
+            }
+        }
+
+        static string EnglishText(CatalogValue value) => value.Text ?? value.Plurals!["other"];
+    }
 }
