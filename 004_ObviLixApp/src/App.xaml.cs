@@ -15,6 +15,7 @@ public partial class App : Application
 	private static readonly object PreviewGate = new();
 	private static FileSystemWatcher? _watcher;
 	private static ConversionService? _watchService;
+	private static readonly SemaphoreSlim WatchGate = new(1, 1);
 
 	public static LicenseManager LicenseManager { get; } = new();
 
@@ -22,7 +23,8 @@ public partial class App : Application
 
 	public static bool HasStandardEntitlement => LicenseManager.GetStatus().State == LicenseState.Licensed;
 
-	public static bool HasPlusEntitlement => PlusLicenseManager.IsLicensed;
+	/// <summary>Plus takes effect only with a Standard licence; a Plus key alone is only saved.</summary>
+	public static bool HasPlusEntitlement => HasStandardEntitlement && PlusLicenseManager.IsLicensed;
 
 	protected override void OnStartup(StartupEventArgs e)
 	{
@@ -162,6 +164,8 @@ public partial class App : Application
 
 	private static async Task ConvertWatchedFileAsync(string path, string folder)
 	{
+		// One file at a time, so each trial check sees the conversions recorded before it.
+		await WatchGate.WaitAsync();
 		try
 		{
 			if (!DirectoryScanner.IsHeicFile(path) || !LicenseManager.CanConvert())
@@ -196,6 +200,10 @@ public partial class App : Application
 		catch
 		{
 			// A file that can't be converted is left as it is.
+		}
+		finally
+		{
+			WatchGate.Release();
 		}
 	}
 }

@@ -279,7 +279,8 @@ public partial class ConversionCompleteDialog : Window
     {
             var dialog = new SaveReportDialog
             {
-                Owner = this,
+                // A dialog that was never shown (PromptSavePdf) can't own a window; its owner does.
+                Owner = IsLoaded ? this : Owner,
                 DefaultFileName = $"HEIC_Conversion_Report_{DateTime.Now:yyyyMMdd_HHmmss}.pdf",
                 InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
             };

@@ -187,7 +187,7 @@ namespace ObviLix.App.Views
             // Load the initial folder after the window is ready
             if (_initialFolderPath != null && Directory.Exists(_initialFolderPath))
             {
-                LoadFiles(new[] { _initialFolderPath });
+                _ = LoadFiles(new[] { _initialFolderPath });
 
                 // Don't auto-convert - let user review and click Convert
             }
@@ -256,7 +256,7 @@ namespace ObviLix.App.Views
                 {
                     // The FileDrop format always holds a string array of paths.
                     var paths = (string[])e.Data.GetData(DataFormats.FileDrop)!;
-                    LoadFiles(paths);
+                    _ = LoadFiles(paths);
                 }
             };
             DragOver += (s, e) =>
@@ -453,7 +453,7 @@ namespace ObviLix.App.Views
                     Settings.Default.LastInputDirectory = dialog.SelectedPath;
                     Settings.Default.Save();
                     
-                    LoadFiles(new[] { dialog.SelectedPath });
+                    _ = LoadFiles(new[] { dialog.SelectedPath });
                 }
             }
         }
@@ -509,7 +509,7 @@ namespace ObviLix.App.Views
             ModeMirror.IsChecked = true;
         }
         
-        private async void LoadFiles(string[] paths)
+        private async Task LoadFiles(string[] paths)
         {
             // Clear existing files
             if (AddToExisting.IsChecked != true)
@@ -2581,7 +2581,7 @@ namespace ObviLix.App.Views
             _uiTour.Start();
         }
 
-        internal void ApplyOnboardingAnswers(OnboardingAnswers answers)
+        internal async void ApplyOnboardingAnswers(OnboardingAnswers answers)
         {
             IncludeSubfolders.IsChecked = answers.IncludeSubfolders;
             FormatJpgCheck.IsChecked = answers.Formats.Contains(OutputFormat.Jpg);
@@ -2619,7 +2619,8 @@ namespace ObviLix.App.Views
             var paths = answers.Folders.Concat(answers.Files).ToArray();
             if (paths.Length > 0)
             {
-                LoadFiles(paths);
+                // Awaited, so the check below sees the files a folder scan found.
+                await LoadFiles(paths);
             }
 
             if (!answers.StartConversion)
