@@ -51,9 +51,7 @@ internal static class TestImages
             image.Write(jpeg);
         }
 
-        using var process = Process.Start("heif-enc", ["-o", path, jpeg]);
-        process.WaitForExit();
-        Assert.Equal(0, process.ExitCode);
+        HeifEnc(jpeg, path);
         File.Delete(jpeg);
         return path;
     }
