@@ -38,8 +38,13 @@ public partial class App : Application
 		var argument = e.Args.FirstOrDefault();
 		if (string.Equals(argument, LibraryStartMenuShortcut.Arguments, StringComparison.OrdinalIgnoreCase))
 		{
-			ShutdownMode = ShutdownMode.OnLastWindowClose;
+			// The upsell may be the only window before the library opens, so its closing must not end the app.
+			ShutdownMode = ShutdownMode.OnExplicitShutdown;
 			OpenConversionLibrary(null);
+			if (Windows.Count == 0)
+				Shutdown();
+			else
+				ShutdownMode = ShutdownMode.OnLastWindowClose;
 			return;
 		}
 

@@ -47,12 +47,9 @@ public static class PurchaseBootstrap
     /// <summary>The options given to <see cref="Configure"/>; null until then.</summary>
     public static PurchaseProductOptions? Options { get; private set; }
 
-    internal static IPurchaseHost? Host { get; private set; }
-
     [MemberNotNull(nameof(Options))]
     public static void Configure(IPurchaseHost host, PurchaseProductOptions options)
     {
-        Host = host;
         Options = options;
     }
 }

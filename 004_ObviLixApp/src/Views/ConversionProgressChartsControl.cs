@@ -747,9 +747,10 @@ public sealed class ConversionProgressChartsControl : UserControl
     private Color ForegroundColor()
     {
         var primary = BrushToScott(TryFindBrush("TextPrimaryBrush"), ScottPlot.Colors.White);
-        // A dark text brush, under 300 for R+G+B, would vanish on dark plot backgrounds, so a
-        // light grey is used instead.
-        if (primary.R + primary.G + primary.B < 300)
+        var background = BackgroundColor();
+        // A dark text brush, under 300 for R+G+B, would vanish on a plot background that is dark
+        // too, so a light grey is used then; on a light background the dark text stays.
+        if (primary.R + primary.G + primary.B < 300 && background.R + background.G + background.B < 300)
             return new Color(220, 220, 220);
         return primary;
     }

@@ -516,6 +516,7 @@ namespace ObviLix.App.Views
             {
                 _filesByFolder.Clear();
                 _fileCheckboxes.Clear();
+                _rootPath = null;
             }
 
             var includeSubfolders = IncludeSubfolders.IsChecked == true;
@@ -693,6 +694,7 @@ namespace ObviLix.App.Views
             {
                 _filesByFolder.Clear();
                 _fileCheckboxes.Clear();
+                _rootPath = null;
             }
             
             // Group selected files by their directory
@@ -718,6 +720,8 @@ namespace ObviLix.App.Views
             }
             
             UpdateFileTree();
+            if (!_isConversionRunning)
+                ConvertButton.IsEnabled = _fileCheckboxes.Count > 0;
         }
 
         private void UpdateFileTree()
@@ -980,6 +984,7 @@ namespace ObviLix.App.Views
         {
             _filesByFolder.Clear();
             _fileCheckboxes.Clear();
+            _rootPath = null;
             UpdateFileTree();
         }
 
@@ -1510,14 +1515,15 @@ namespace ObviLix.App.Views
             if (NamingPatternCombo.SelectedItem is not string selected) return;
             if (CustomPatternPanel == null) return;
             
-            // The Custom choice is saved only by the text box handler. Selecting it does not write
-            // the preset name as the pattern.
+            // Selecting Custom saves the box's pattern, never the Custom label itself.
             if (selected == CustomPatternLabel)
             {
                 CustomPatternPanel.Visibility = Visibility.Visible;
                 if (string.IsNullOrWhiteSpace(CustomPatternBox.Text))
                     CustomPatternBox.Text = "{name}";
                 UpdateNamingPreview(CustomPatternBox.Text);
+                Settings.Default.NamingPattern = CustomPatternBox.Text;
+                Settings.Default.Save();
                 return;
             }
             
@@ -1799,8 +1805,11 @@ namespace ObviLix.App.Views
                         UpdateInlineProgress(progressMapper.Map(p), formatLabel, i + 1, formats.Count, passLabel);
                     });
 
-                    // Use parallel conversion for better performance
-                    var result = await _conversionService.ConvertParallelAsync(filesToConvert, format, mode,
+                    // Use parallel conversion for better performance. Replace writes alongside on
+                    // every pass but the last, so the HEIC is removed once, after its last format.
+                    var passMode = mode == OutputMode.InPlaceReplace && i < formats.Count - 1
+                        ? OutputMode.InPlaceAlongside : mode;
+                    var result = await _conversionService.ConvertParallelAsync(filesToConvert, format, passMode,
                         outputDir, rootPath, keepStructure,
                         conflictResolution, progress, _conversionCts.Token, stripMetadata, enableOcr,
                         convertToSrgb);
