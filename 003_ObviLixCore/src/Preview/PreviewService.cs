@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using ImageMagick;
+using ObviLix.Core.Services;
 
 namespace ObviLix.Core.Preview;
 
@@ -22,25 +23,12 @@ public class PreviewService
 
         var decoder = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "HeicDecoder.exe" : "HeicDecoder");
         var bmp = Path.Combine(Path.GetTempPath(), $"obvilix-preview-{Guid.NewGuid():N}.bmp");
-        var start = new ProcessStartInfo(decoder) { CreateNoWindow = true, UseShellExecute = false };
-        start.ArgumentList.Add(path);
-        start.ArgumentList.Add(bmp);
-        start.ArgumentList.Add(maxDimension.ToString());
         try
         {
-            using var process = Process.Start(start)!;
-            try
-            {
-                await process.WaitForExitAsync(ct);
-            }
-            catch (OperationCanceledException)
-            {
-                process.Kill();
-                process.WaitForExit();
-                throw;
-            }
+            var (exitCode, _) = await ConversionService.RunAsync(
+                new ProcessStartInfo(decoder) { ArgumentList = { path, bmp, maxDimension.ToString() } }, ct);
             // Exit codes: 0 written, 1 bad usage, 2 the image could not be loaded or converted.
-            if (process.ExitCode != 0) return null;
+            if (exitCode != 0) return null;
             var bytes = await File.ReadAllBytesAsync(bmp, ct);
             _cache[(path, maxDimension)] = bytes;
             return bytes;

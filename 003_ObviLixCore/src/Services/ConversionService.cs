@@ -250,8 +250,11 @@ public class ConversionService : IDisposable
         }
     }
 
-    /// <summary>Runs a program to its end, returning its exit code and what it wrote to stderr.</summary>
-    private static async Task<(int ExitCode, string Error)> RunAsync(ProcessStartInfo start, CancellationToken ct)
+    /// <summary>
+    /// Runs a program to its end, returning its exit code and what it wrote to stderr. On
+    /// cancellation the program is killed, and waited for, before the exception goes on.
+    /// </summary>
+    internal static async Task<(int ExitCode, string Error)> RunAsync(ProcessStartInfo start, CancellationToken ct)
     {
         start.UseShellExecute = false;
         start.CreateNoWindow = true;
@@ -265,6 +268,7 @@ public class ConversionService : IDisposable
         catch (OperationCanceledException)
         {
             process.Kill(entireProcessTree: true);
+            process.WaitForExit();
             throw;
         }
 
