@@ -158,6 +158,27 @@ public sealed class ConversionServiceTests : IDisposable, IProgress<ParallelConv
     }
 
     [Fact]
+    public async Task SrgbConversion_StartsFromTheEmbeddedProfile_WhenMetadataIsStrippedToo()
+    {
+        // A green given in the wide-gamut Adobe RGB (1998) profile; Debian's HEIC reader drops
+        // profiles, so the source is a JPEG named .heic.
+        var source = Path.Combine(_root, "wide.heic");
+        TestImages.Convert("-size", "16x16", "xc:rgb(40,180,60)", "-profile", "/usr/share/color/icc/ghostscript/a98.icc", "jpg:" + source);
+
+        IPixel<byte> Pixel(ConversionResult result)
+        {
+            using var image = new MagickImage(Assert.Single(result.SuccessfulFiles).OutputPath);
+            return image.GetPixels().GetPixel(8, 8);
+        }
+
+        var converted = Pixel(await Run([source], srgb: true));
+        var strippedToo = Pixel(await Run([source], strip: true, srgb: true));
+
+        Assert.True(converted.GetChannel(0) < 20, $"red {converted.GetChannel(0)}");
+        Assert.Equal(converted.ToArray(), strippedToo.ToArray());
+    }
+
+    [Fact]
     public async Task Ocr_WritesTheTextBesideTheOutput()
     {
         var source = Path.Combine(_root, "t.heic");

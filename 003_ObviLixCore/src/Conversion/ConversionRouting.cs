@@ -94,10 +94,9 @@ public static partial class ConversionActivityLabels
     {
         if (string.IsNullOrWhiteSpace(pathOrExtension))
             return false;
-        // A short string like "nef" or ".cr2" is taken as an extension; longer strings with a dot
-        // are treated as paths, e.g. "a.nef" has 5 characters and is trimmed as-is, so it does not
-        // match.
-        var ext = pathOrExtension.Contains('.') && pathOrExtension.Length > 5
+        // A string like "nef" or ".cr2", with no dot after its first character, is taken as an
+        // extension; one with a later dot, such as "a.nef", is treated as a path.
+        var ext = pathOrExtension.LastIndexOf('.') > 0
             ? Path.GetExtension(pathOrExtension)
             : pathOrExtension.Trim();
         if (string.IsNullOrEmpty(ext))

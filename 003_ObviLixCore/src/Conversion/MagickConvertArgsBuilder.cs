@@ -32,11 +32,11 @@ public static class MagickConvertArgsBuilder
             throw new ArgumentException("sRGB ICC path is required when convertToSrgb is true.", nameof(srgbIccPath));
         }
 
-        // -strip comes before -profile so metadata is removed first and the sRGB profile then
-        // attached survives in the output.
+        // The first -profile converts from the embedded profile before -strip removes it; the
+        // second attaches the sRGB profile again so it survives in the output.
         if (stripMetadata && convertToSrgb)
         {
-            return $"{Quote(inputPath)} -strip -profile {Quote(srgbIccPath!)} {Quote(outputPath)}";
+            return $"{Quote(inputPath)} -profile {Quote(srgbIccPath!)} -strip -profile {Quote(srgbIccPath!)} {Quote(outputPath)}";
         }
 
         if (stripMetadata)

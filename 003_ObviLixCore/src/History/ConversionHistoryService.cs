@@ -42,6 +42,9 @@ public class ConversionHistoryService
         try
         {
             var sessions = GetSessions();
+            // An unreadable file (locked for a moment, say) reads as empty too; reading it again
+            // throws then, so the earlier history isn't overwritten.
+            if (sessions.Count == 0 && File.Exists(HistoryPath)) File.ReadAllText(HistoryPath);
             // Inserting at index 0 keeps newest first, so RemoveRange trims the oldest tail.
             sessions.Insert(0, session);
             if (sessions.Count > MaxSessions) sessions.RemoveRange(MaxSessions, sessions.Count - MaxSessions);
