@@ -6,7 +6,17 @@ using ObviLix.ShellExtension;
 
 var provider = new HeicThumbnailProvider();
 provider.Initialize(SHCreateStreamOnFileW(args[0], 0 /* STGM_READ */), 0);
-provider.GetThumbnail(args.Length > 2 ? uint.Parse(args[2]) : 256, out var hbitmap, out _);
+var size = args.Length > 2 ? uint.Parse(args[2]) : 256;
+nint hbitmap = 0;
+try
+{
+    provider.GetThumbnail(size, out hbitmap, out _);
+}
+catch (Exception e)
+{
+    // Explorer gets this failure as the call's HRESULT.
+    Console.Error.WriteLine($"HRESULT 0x{e.HResult:X8}: {e.Message}");
+}
 if (hbitmap == 0)
 {
     Console.Error.WriteLine("No thumbnail.");

@@ -54,6 +54,8 @@ public sealed class HeicThumbnailProvider : IThumbnailProvider, IInitializeWithS
         catch
         {
             phbmp = IntPtr.Zero;
+            // Rethrown so the shell gets the failure's HRESULT, not success with no bitmap.
+            throw;
         }
     }
 
