@@ -4,6 +4,7 @@ using System.Net.Http.Headers;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using ObviLix.Core.Licensing;
 
 namespace ObviLix.App.Support;
@@ -186,14 +187,15 @@ public static class SupportDiagnostics
 	{
 		var command = new StringBuilder();
 		// Single quotes are doubled because paths are embedded in PowerShell single-quoted
-		// strings, where '' is the only escape.
-		command.Append("& { & '").Append(scriptPath.Replace("'", "''")).Append("' -SkipProfileSearch");
+		// strings, where doubling is the only escape; PowerShell takes the typographic quotes
+		// U+2018 to U+201B as single quotes too.
+		command.Append("& { & '").Append(Regex.Replace(scriptPath, "['\u2018-\u201B]", "$0$0")).Append("' -SkipProfileSearch");
 		if (!string.IsNullOrWhiteSpace(samplePath))
 		{
 			// A folder sample uses -HeicFolder and anything else, including a missing path, uses
 			// -HeicFile.
 			var flag = Directory.Exists(samplePath) ? "-HeicFolder" : "-HeicFile";
-			command.Append(' ').Append(flag).Append(" '").Append(samplePath.Replace("'", "''")).Append('\'');
+			command.Append(' ').Append(flag).Append(" '").Append(Regex.Replace(samplePath, "['\u2018-\u201B]", "$0$0")).Append('\'');
 		}
 
 		// Merges all PowerShell streams into stdout and widens the text to 220 columns so table
@@ -230,9 +232,12 @@ public static class SupportDiagnostics
 		{
 			await process.WaitForExitAsync(timeout.Token);
 		}
-		catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+		catch (OperationCanceledException)
 		{
 			try { process.Kill(entireProcessTree: true); } catch { /* best effort */ }
+			// A cancel by the caller goes on up once PowerShell is stopped.
+			if (cancellationToken.IsCancellationRequested)
+				throw;
 			return "The troubleshooting script was stopped after 3 minutes.";
 		}
 

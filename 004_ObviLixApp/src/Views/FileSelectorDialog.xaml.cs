@@ -127,9 +127,10 @@ public sealed partial class FileSelectorDialog : Window
                 foreach (var sub in child.Items.OfType<System.Windows.Controls.TreeViewItem>())
                 {
                     var subTag = sub.Tag as string;
-                    // A quick-access folder matches by prefix, and the first one found wins. The
-                    // descent then continues from that folder instead of from the drive.
-                    if (subTag != null && fullPath.StartsWith(subTag, StringComparison.OrdinalIgnoreCase))
+                    // A quick-access folder matches when the path is that folder or lies under it,
+                    // and the first one found wins. The descent then continues from that folder
+                    // instead of from the drive.
+                    if (subTag != null && (fullPath + '\\').StartsWith(subTag.TrimEnd('\\') + '\\', StringComparison.OrdinalIgnoreCase))
                     {
                         parent = sub;
                         break;
@@ -169,7 +170,8 @@ public sealed partial class FileSelectorDialog : Window
                 var segment = rest.Split(new[] { System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
                 if (string.IsNullOrEmpty(segment)) break;
 
-                var nextPath = System.IO.Path.Combine(currentPath, segment);
+                // The separator keeps a drive ("C:") from giving a drive-relative "C:Users".
+                var nextPath = System.IO.Path.Combine(currentPath + System.IO.Path.DirectorySeparatorChar, segment);
                 // On the last segment, the matching child is selected and the walk stops. If no
                 // child matches (for example, a hidden folder that was skipped), nothing is
                 // selected.

@@ -139,7 +139,8 @@ namespace ObviLix.App.Views
         /// </summary>
         private async void LoadCurrentFile()
         {
-            var filePath = _filePaths[_currentIndex];
+            var index = _currentIndex;
+            var filePath = _filePaths[index];
             Title = Strings.Format("preview.titleWithFile", Path.GetFileName(filePath));
             TitleBarText.Text = Strings.Format("preview.titleBarWithFile", Path.GetFileName(filePath));
             // Refreshes position text, button states and checkbox before the slow load begins.
@@ -180,6 +181,8 @@ namespace ObviLix.App.Views
                 // Awaiting both first means either failure surfaces in the catch before any result
                 // is read.
                 await Task.WhenAll(previewTask, metadataTask);
+                // The user moved on meanwhile: that file's own load fills the dialog, not this one.
+                if (index != _currentIndex) return;
 
                 var previewBytes = await previewTask;
                 var metadata = await metadataTask;
@@ -221,8 +224,9 @@ namespace ObviLix.App.Views
             catch (Exception ex)
             {
                 // Any exception from the service or bitmap decoding ends in the error panel rather
-                // than the caller.
-                ShowError(Strings.Format("preview.loadError", ex.Message));
+                // than the caller, unless the user has moved on to another file.
+                if (index == _currentIndex)
+                    ShowError(Strings.Format("preview.loadError", ex.Message));
             }
         }
 
@@ -247,20 +251,23 @@ namespace ObviLix.App.Views
         {
             if (_exifLoaded) return;
             _exifLoaded = true;
+            var index = _currentIndex;
 
             try
             {
-                var filePath = _filePaths[_currentIndex];
-                // If the user navigates during this await, the result is still applied to the list
-                // shown.
+                var filePath = _filePaths[index];
+                // If the user navigates during this await, the result belongs to the earlier file
+                // and is dropped.
                 var exif = await _previewService.GetFullExifAsync(filePath);
+                if (index != _currentIndex) return;
 
                 ExifList.ItemsSource = exif?.Select(kvp => new { kvp.Key, kvp.Value }).ToList()
                                       ?? [];
             }
             catch
             {
-                ExifList.ItemsSource = new[] { new { Key = Strings.Get("common.error"), Value = Strings.Get("preview.exifLoadFailed") } };
+                if (index == _currentIndex)
+                    ExifList.ItemsSource = new[] { new { Key = Strings.Get("common.error"), Value = Strings.Get("preview.exifLoadFailed") } };
             }
         }
 

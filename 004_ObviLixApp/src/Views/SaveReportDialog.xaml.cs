@@ -230,7 +230,7 @@ namespace ObviLix.App.Views
             try
             {
                 // Each file's last-write time is read again while sorting. Any I/O error in the
-                // listing or the sort empties the list and leaves the count text unchanged.
+                // listing or the sort empties the list and the count text.
                 var files = Directory.GetFiles(folderPath, "*.pdf")
                     .OrderByDescending(f => File.GetLastWriteTime(f))
                     .ToList();
@@ -246,8 +246,7 @@ namespace ObviLix.App.Views
                     });
                 }
 
-                // Nothing is shown when there are no PDFs. This text is also left as it was if an
-                // error occurs.
+                // Nothing is shown when there are no PDFs.
                 FileCountText.Text = files.Count > 0
                     ? Strings.Plural("files.selected", files.Count, files.Count)
                     : "";
@@ -255,6 +254,7 @@ namespace ObviLix.App.Views
             catch
             {
                 // Ordner nicht lesbar
+                FileCountText.Text = "";
             }
         }
 
@@ -290,7 +290,7 @@ namespace ObviLix.App.Views
 
                 // Only the two group nodes are top-level items, and neither has a Tag, so the
                 // match on the drive root never fires here. In practice the path is found through
-                // the children: the first child whose Tag prefixes the path wins, so a
+                // the children: the first child whose folder holds the path wins, so a
                 // quick-access folder is chosen over its drive.
                 foreach (var rootNode in FolderTreeView.Items.OfType<TreeViewItem>())
                 {
@@ -305,10 +305,10 @@ namespace ObviLix.App.Views
                     foreach (var child in rootNode.Items.OfType<TreeViewItem>())
                     {
                         var childTag = child.Tag as string;
-                        // The prefix test is plain text, so a folder tagged "C:\Data" also matches
-                        // "C:\Database". When it does, the descent below finds no matching segment
-                        // and stops at that folder without selecting anything.
-                        if (childTag != null && fullPath.StartsWith(childTag, StringComparison.OrdinalIgnoreCase))
+                        // The prefix test ends at a separator: a folder tagged "C:\Data" matches
+                        // "C:\Data" and "C:\Data\x" but not "C:\Database", and the trimmed drive
+                        // root "C:" matches its drive's Tag "C:\".
+                        if (childTag != null && (fullPath + '\\').StartsWith(childTag.TrimEnd('\\') + '\\', StringComparison.OrdinalIgnoreCase))
                         {
                             rootNode.IsExpanded = true;
                             currentParent = child;
@@ -357,7 +357,8 @@ namespace ObviLix.App.Views
                     // No segment is left, so the target is reached or can't be resolved further.
                     if (string.IsNullOrEmpty(firstSegment)) break;
 
-                    var nextFullPath = Path.Combine(currentParentPath, firstSegment);
+                    // The separator keeps a drive ("C:") from giving a drive-relative "C:Users".
+                    var nextFullPath = Path.Combine(currentParentPath + Path.DirectorySeparatorChar, firstSegment);
 
                     // Letztes Segment: diesen Knoten selektieren
                     if (string.Equals(nextFullPath, fullPath, StringComparison.OrdinalIgnoreCase))
@@ -446,8 +447,9 @@ namespace ObviLix.App.Views
 
                     Directory.CreateDirectory(newFolderPath);
 
-                    // TreeView aktualisieren: gewählten Knoten neu laden
-                    if (FolderTreeView.SelectedItem is TreeViewItem selectedTreeItem)
+                    // TreeView aktualisieren: gewählten Knoten neu laden. Only a folder node is
+                    // reloaded; a group header, which has no Tag, keeps its entries.
+                    if (FolderTreeView.SelectedItem is TreeViewItem selectedTreeItem && selectedTreeItem.Tag as string == _selectedFolder)
                     {
                         // Clearing and reloading the selected node brings in the new folder. Its
                         // children come back collapsed, with their own placeholders.
