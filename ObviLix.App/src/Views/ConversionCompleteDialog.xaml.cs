@@ -291,9 +291,9 @@ public partial class ConversionCompleteDialog : Window
 
                 // QuestPDF generation is CPU-bound (PDF construction + image
                 // embedding) and visibly stalls the UI thread on a large
-                // batch-report — blocking input for tens of seconds (issue
-                // #5). Show a busy dialog and run the actual render on
-                // a worker thread so the window stays responsive.
+                // batch-report — blocking input for tens of seconds. Show a
+                // busy dialog and run the actual render on a worker thread so
+                // the window stays responsive.
                 App.EnsurePreviewConfigured();
                 var busy = LibraryProgressDialog.Show(this,
                     Strings.Get("complete.savingReport"),
@@ -301,8 +301,7 @@ public partial class ConversionCompleteDialog : Window
 
                 // Disable the parent so the user can't drive the conversion
                 // window while a multi-second PDF render is in flight — e.g.
-                // clicking PDF again would start a second overlapping render
-                // (issue #167).
+                // clicking PDF again would start a second overlapping render.
                 var wasEnabled = IsEnabled;
                 // The previous value is saved first so the finally block restores it, rather than
                 // enabling a window that was already disabled.
