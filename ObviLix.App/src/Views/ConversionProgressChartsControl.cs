@@ -242,7 +242,7 @@ public sealed class ConversionProgressChartsControl : UserControl
 
         var doneColor = ScottPlot.Colors.MediumSeaGreen;
         var teal = new Color(32, 178, 170);
-        var amber = AccentScottColor();
+        var accentColor = AccentScottColor();
         var failColor = ScottPlot.Colors.Tomato;
         var skipColor = ScottPlot.Colors.GoldenRod;
         var remainingColor = ScottPlot.Colors.Gray.WithAlpha(140);
@@ -262,7 +262,7 @@ public sealed class ConversionProgressChartsControl : UserControl
                 innerSlices.Add(new PieSlice
                 {
                     Value = subCompleted,
-                    FillColor = amber,
+                    FillColor = accentColor,
                     Label = string.Empty
                 });
             }
@@ -321,7 +321,7 @@ public sealed class ConversionProgressChartsControl : UserControl
             remainingJobs,
             doneColor,
             teal,
-            amber,
+            accentColor,
             failColor,
             skipColor,
             remainingColor,
