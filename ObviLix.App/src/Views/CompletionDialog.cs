@@ -313,7 +313,7 @@ public static class CompletionDialog
             {
                 Formats = new List<string> { format.GetDisplayName() },
                 InputDirectory = result.SuccessfulFiles.FirstOrDefault()?.SourceFile.Directory
-                    ?? result.FailedFiles.FirstOrDefault().Item1?.Directory,
+                    ?? result.FailedFiles.FirstOrDefault().Source?.Directory,
                 OutputDirectory = outputFolder,
                 OutputMode = modeText,
                 TotalFiles = result.SuccessCount + result.FailureCount + result.SkippedCount,
