@@ -454,7 +454,7 @@ public class ParallelProgressTracker
 
             // Files never seen by RegisterExpected fall back to probing the path; with no path at
             // all the file lands in the "Unknown" bucket.
-            var megapixelBucket = "Unknown";
+            var megapixelBucket = ConversionMegapixelBuckets.Unknown;
             if (!string.IsNullOrEmpty(completedSourcePath)
                 && _megapixelBucketByPath.TryGetValue(completedSourcePath, out var queuedBucket))
             {
@@ -683,8 +683,8 @@ public class ParallelProgressTracker
         // Linear projection: 40 of 100 files after 30 s gives an end at 75 s, rounded up to 80 s
         // with 10-second windows.
         var projectedEnd = elapsedSeconds * totalFiles / completedCount;
-        var ceilMinute = Math.Max(ChartWindowSeconds, Math.Ceiling(projectedEnd / ChartWindowSeconds) * ChartWindowSeconds);
-        return Math.Max(dataUpper, ceilMinute);
+        var roundedEnd = Math.Max(ChartWindowSeconds, Math.Ceiling(projectedEnd / ChartWindowSeconds) * ChartWindowSeconds);
+        return Math.Max(dataUpper, roundedEnd);
     }
 
     internal static double ProjectRateAxisMaxSecondsForTests(
