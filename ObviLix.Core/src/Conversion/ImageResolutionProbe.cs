@@ -52,7 +52,7 @@ public static class ImageResolutionProbe
         {
             // Undecodable or missing files fall into a single "Unknown" bucket instead of
             // throwing.
-            return "Unknown";
+            return ConversionMegapixelBuckets.Unknown;
         }
 
         return ConversionMegapixelBuckets.FromDimensions(w, h);

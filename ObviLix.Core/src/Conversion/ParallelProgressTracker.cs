@@ -698,7 +698,7 @@ public class ParallelProgressTracker
     {
         series.Add(point);
         // Keeps at most the newest 300 points, dropping the oldest first.
-        var excess = series.Count - 300;
+        var excess = series.Count - ConversionChartSnapshot.MaxSeriesPoints;
         if (excess > 0)
             series.RemoveRange(0, excess);
     }
