@@ -129,10 +129,9 @@ namespace ObviLix.App.Views
         {
             try
             {
-                var downloads = Path.Combine(
+                return Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                     "Downloads");
-                return downloads;
             }
             catch { return ""; }
         }
