@@ -1720,18 +1720,18 @@ namespace ObviLix.App.Views
                 App.ResolveLibraryIndexRoot(outputDir, rootPath);
             _conversionService.NamingPattern = Settings.Default.NamingPattern;
 
-            long bytesFromCompletedPasses = 0;
+            long totalSourceBytes = 0;
             // Every input file's size is summed once, and negative sizes are clamped to zero. This
             // byte total is passed to the progress mapper together with the job count and the
             // format labels.
             foreach (var f in filesToConvert)
-                bytesFromCompletedPasses += Math.Max(0L, f.FileSize);
+                totalSourceBytes += Math.Max(0L, f.FileSize);
 
             var formatChartLabels = formats.Select(f => f.GetChartLabel()).ToList();
             var progressMapper = new MultiFormatProgressMapper(
                 filesToConvert.Count,
                 formatChartLabels,
-                bytesFromCompletedPasses,
+                totalSourceBytes,
                 null,
                 null);
 
