@@ -2516,8 +2516,8 @@ namespace ObviLix.App.Views
             if (fileCount is > 0)
             {
                 var count = fileCount.Value;
-                var products = Strings.Plural("files.selected", count, count.ToString("N0"));
-                return Strings.Format("main.recentMeta", products, when);
+                var filesText = Strings.Plural("files.selected", count, count.ToString("N0"));
+                return Strings.Format("main.recentMeta", filesText, when);
             }
 
             return when;
