@@ -1935,7 +1935,7 @@ namespace ObviLix.App.Views
                 return Task.CompletedTask;
             }
 
-            return Dispatcher.InvokeAsync((Action)ShowError).Task;
+            return Dispatcher.InvokeAsync(ShowError).Task;
         }
 
         private void UpdateInlineProgress(
